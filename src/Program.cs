@@ -6,9 +6,8 @@ using Cybevex.Controller;
 using Cybevex.ExtensionService;
 using Cybevex.License;
 using Cybevex.QAWizard;
-using Cybevex.QAWizard.Design;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace ValviFen
 {
