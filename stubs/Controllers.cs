@@ -188,9 +188,8 @@ namespace Cybevex.Controller
     {
         public static RoutingType GetRoutingTypeDetails(Guid routingTypeId)
         {
-            var found = DataService.Query(r => new RoutingType { RoutingTypeId = r.GetGuid(0), Description = r.GetString(1) },
-                "SELECT routing_type_id, description FROM routing_type WHERE routing_type_id = @p0", routingTypeId);
-            return found.Count > 0 ? found[0] : null;
+            var description = DataService.Scalar("SELECT description FROM routing_type WHERE routing_type_id = @p0", routingTypeId) as string;
+            return description == null ? null : new RoutingType { Description = description };
         }
     }
 

@@ -46,7 +46,6 @@ namespace Cybevex.Model
 
     public class RoutingType
     {
-        public Guid RoutingTypeId { get; set; }
         public string Description { get; set; }
     }
 }
