@@ -84,13 +84,19 @@ namespace ValviFen
         private void m_DailyTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             m_DailyTimer.Enabled = false;
-            // Stamping today before running means a failure is not retried until tomorrow.
-            if (GlobalOptionsController.GetDailyScheduleLastRun(false) < DateTime.Today)
+            try
             {
-                GlobalOptionsController.UpdateDailyScheduleLastRun(DateTime.Today);
-                TaskRunner.ExecuteDailyTasks(m_Logger);
+                // Stamping today before running means a failure is not retried until tomorrow.
+                if (GlobalOptionsController.GetDailyScheduleLastRun(false) < DateTime.Today)
+                {
+                    GlobalOptionsController.UpdateDailyScheduleLastRun(DateTime.Today);
+                    TaskRunner.ExecuteDailyTasks(m_Logger);
+                }
             }
-            m_DailyTimer.Enabled = true;
+            finally
+            {
+                m_DailyTimer.Enabled = true;
+            }
         }
     }
 }

@@ -15,14 +15,15 @@ namespace ValviFen
         {
             try
             {
-                var log = new EventLog()
+                using (var log = new EventLog()
                 {
                     Source = "ValviFen"
-                };
-
-                // Any failure, such as the event source not being registered, is swallowed so
-                // logging never throws into the caller.
-                log.WriteEntry(description, EventLogEntryType.Error);
+                })
+                {
+                    // Any failure, such as the event source not being registered, is swallowed so
+                    // logging never throws into the caller.
+                    log.WriteEntry(description, EventLogEntryType.Error);
+                }
             }
             catch
             { }
