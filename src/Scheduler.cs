@@ -2,7 +2,6 @@ using System;
 using System.ServiceProcess;
 using System.Timers;
 using Cybevex.Controller;
-using Cybevex.Model;
 
 namespace ValviFen
 {

@@ -1,7 +1,6 @@
 using System.Configuration.Install;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.ServiceProcess;
 
 namespace ValviFen
 {

@@ -12,13 +12,11 @@ using System.Xml.Linq;
 using Infiniti.Encryption;
 using Cybevex.Common;
 using Cybevex.Controller;
-using Cybevex.Data.Service;
 using Cybevex.ExtensionService;
 using Cybevex.Extension.IdentityExtension;
 using Cybevex.Model;
 using Cybevex.Worker;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace ValviFen
 {
@@ -889,7 +887,7 @@ namespace ValviFen
         /// </summary>
         private static XElement GetTransactionNode(XElement transactionNode, string nodeName)
         {
-            XElement submissionNode = (XElement)transactionNode.Element(nodeName);
+            XElement submissionNode = transactionNode.Element(nodeName);
             if (submissionNode == null)
             {
                 // Doesn't exist yet, create
