@@ -13,7 +13,7 @@ namespace ValviFen
         //component overrides dispose to clean up the component list.
         protected override void Dispose(bool disposing)
         {
-            if ((disposing && components != null))
+            if (disposing && components != null)
             {
                 components.Dispose();
             }
@@ -61,7 +61,7 @@ namespace ValviFen
 
         }
 
-        public ServiceInstaller() : base()
+        public ServiceInstaller()
         {
             InitializeComponent();
             this.ServiceInstaller1.AfterInstall += ServiceInstaller1_AfterInstall;

@@ -93,7 +93,7 @@ namespace ValviFen
                         if (job.JobDefinitionGuid != Guid.Empty)
                         {
                             jobDefinition = JobController.GetJobDefinition(job.JobDefinitionGuid);
-                            if (hasWatchFolderJob == false && !string.IsNullOrEmpty(jobDefinition.WatchFolder))
+                            if (!hasWatchFolderJob && !string.IsNullOrEmpty(jobDefinition.WatchFolder))
                             {
                                 hasWatchFolderJob = true;
                             }
@@ -110,7 +110,7 @@ namespace ValviFen
                 // The queue is read again so that jobs queued during the first pass run in this
                 // tick rather than waiting for the next one. The second pass only happens when at
                 // least one processed job had a watch folder.
-                if (hasWatchFolderJob == true)
+                if (hasWatchFolderJob)
                 {
                     queued = JobController.GetQueuedToProcess();
                     foreach (var job in queued)
@@ -510,7 +510,7 @@ namespace ValviFen
                         // CleanupTransactionLogs removes them after a successful send. If an
                         // earlier send failed, the older months are therefore reported again in
                         // this email.
-                        if (!(completeDate >= prevMonth))
+                        if (completeDate < prevMonth)
                         {
                             int itemType = Functions.FastStringToInt(item.Attribute("CompletionState").Value);
 
@@ -534,7 +534,7 @@ namespace ValviFen
                     foreach (XElement item in actionNode.Elements("Action"))
                     {
                         var actionDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (!(actionDate >= prevMonth))
+                        if (actionDate < prevMonth)
                         {
                             Guid itemType = new Guid(item.Attribute("ActionGuid").Value);
 
@@ -569,7 +569,7 @@ namespace ValviFen
                     foreach (XElement item in docNode.Elements("Document"))
                     {
                         var docDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (!(docDate >= prevMonth))
+                        if (docDate < prevMonth)
                         {
                             string itemType = item.Attribute("Extension").Value;
 
@@ -606,7 +606,7 @@ namespace ValviFen
                     foreach (XElement item in escNode.Elements("Escalation"))
                     {
                         var escDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (!(escDate >= prevMonth))
+                        if (escDate < prevMonth)
                         {
                             Guid itemType = new Guid(item.Attribute("EscalationTypeId").Value);
 
@@ -644,7 +644,7 @@ namespace ValviFen
                     foreach (XElement item in emailNode.Elements("Email"))
                     {
                         var emailDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (!(emailDate >= prevMonth))
+                        if (emailDate < prevMonth)
                         {
                             string itemType = item.Attribute("EmailType").Value;
                             // Email totals add up the number of addressees, not the number of
@@ -682,10 +682,9 @@ namespace ValviFen
                 TransactionLogController.SaveTransactionLog(bu.BusinessUnitGuid, Security.Encrypt(doc.ToString(), Security.AppDecrypt(bu.TenantKey)));
             }
 
-            // The non-short-circuit & has no side effect here, since both operands are plain
-            // booleans. An email is built only when a log month is due and at least one licensed
-            // tenant was processed.
-            if (sendLog & logUploaded)
+            // An email is built only when a log month is due and at least one licensed tenant was
+            // processed.
+            if (sendLog && logUploaded)
             {
                 bool sentLog = false;
 
