@@ -163,17 +163,17 @@ namespace ValviFen
                     // if the definition never ran.
                     if (definition.NextRunDateUtc == DateTime.MinValue && definition.DeleteAfterDays > 0)
                     {
-                        var nextRun = definition.LastRunDateUtc;
+                        var lastRun = definition.LastRunDateUtc;
 
-                        if (nextRun == DateTime.MinValue)
+                        if (lastRun == DateTime.MinValue)
                         {
-                            nextRun = definition.DateCreatedUtc;
+                            lastRun = definition.DateCreatedUtc;
                         }
 
                         // DateDiff with DateInterval.Day counts calendar-day boundaries, not full
                         // 24-hour periods. With DeleteAfterDays 30, a definition last run 30 days
                         // earlier at any time of day is deleted.
-                        if (DateAndTime.DateDiff(DateInterval.Day, nextRun, DateTime.UtcNow) >= definition.DeleteAfterDays)
+                        if (DateAndTime.DateDiff(DateInterval.Day, lastRun, DateTime.UtcNow) >= definition.DeleteAfterDays)
                         {
                             JobController.Delete(definition.JobDefinitionId);
                         }
@@ -257,7 +257,7 @@ namespace ValviFen
             DateTime now = DateTime.UtcNow;
             int logMonth = 0;
             int logYear = 0;
-            string holders = "";
+            string summary = "";
 
             Dictionary<Guid, int> routingCount = new Dictionary<Guid, int>();
             Dictionary<string, int> valueCount = new Dictionary<string, int>();
@@ -268,17 +268,17 @@ namespace ValviFen
             submissionCount.Add(2, 0);
             submissionCount.Add(3, 0);
             string csv = "Licence Holder, Type, Description, DateTimeUTC, Guid, Project Guid" + Constants.vbCrLf;
-            string upperInstance = "";
+            string firstTenantName = "";
             string fromAddress = "";
 
             Dictionary<Guid, string> routingTypes = new Dictionary<Guid, string>();
 
-            var prevMonth = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            var monthStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
             // The last email date is compared with the first day of the current UTC month, so the
             // previous month's log is sent at most once per calendar month. For example, at 15
             // March the cutoff is 1 March, the log month is 2 and the year stays the same. In
             // January the month wraps to 12 and the year drops by one.
-            if (GlobalOptionsController.GetLastLogEmailDate(false) < prevMonth)
+            if (GlobalOptionsController.GetLastLogEmailDate(false) < monthStart)
             {
                 sendLog = true;
                 logMonth = now.Month - 1;
@@ -310,9 +310,9 @@ namespace ValviFen
 
                 // The first licensed tenant's name and from address are kept as fallbacks. They
                 // are used later if the global instance name or from address is empty.
-                if (string.IsNullOrEmpty(upperInstance))
+                if (string.IsNullOrEmpty(firstTenantName))
                 {
-                    upperInstance = bu.Name;
+                    firstTenantName = bu.Name;
                 }
 
                 if (string.IsNullOrEmpty(fromAddress))
@@ -491,9 +491,9 @@ namespace ValviFen
 
                     // Dates in the CSV are written with the en-AU culture, which puts the day
                     // before the month.
-                    var c = CultureInfo.CreateSpecificCulture("en-AU");
+                    var culture = CultureInfo.CreateSpecificCulture("en-AU");
 
-                    holders = holders + instanceHolder + "<br><br>";
+                    summary = summary + instanceHolder + "<br><br>";
                     // The holder name goes into the HTML summary before quoting. Inside the CSV,
                     // embedded quotes are doubled so the quoted field stays intact.
                     instanceHolder = instanceHolder.Replace("\"", "\"\"");
@@ -510,7 +510,7 @@ namespace ValviFen
                         // CleanupTransactionLogs removes them after a successful send. If an
                         // earlier send failed, the older months are therefore reported again in
                         // this email.
-                        if (completeDate < prevMonth)
+                        if (completeDate < monthStart)
                         {
                             int itemType = Functions.FastStringToInt(item.Attribute("CompletionState").Value);
 
@@ -520,21 +520,21 @@ namespace ValviFen
                             submissionCountLogMonth[itemType]++;
 
                             submissionCount[itemType]++;
-                            csv = csv + "\"" + instanceHolder + "\",Submission,\"" + GetCompletionStateDescription(itemType).Replace("\"", "\"\"") + "\"," + completeDate.ToString(c) + "," + item.Attribute("Log_Guid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
+                            csv = csv + "\"" + instanceHolder + "\",Submission,\"" + GetCompletionStateDescription(itemType).Replace("\"", "\"\"") + "\"," + completeDate.ToString(culture) + "," + item.Attribute("Log_Guid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
                         }
                     }
 
-                    holders += SubmissionCounts(submissionCountLogMonth);
+                    summary += SubmissionCounts(submissionCountLogMonth);
 
-                    holders += "<br>";
-                    holders += "ACTIONS<br><br>";
+                    summary += "<br>";
+                    summary += "ACTIONS<br><br>";
 
                     Dictionary<Guid, int> routingCountLogMonth = new Dictionary<Guid, int>();
 
                     foreach (XElement item in actionNode.Elements("Action"))
                     {
                         var actionDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (actionDate < prevMonth)
+                        if (actionDate < monthStart)
                         {
                             Guid itemType = new Guid(item.Attribute("ActionGuid").Value);
 
@@ -556,20 +556,20 @@ namespace ValviFen
                                 routingCount.Add(itemType, 1);
                             }
 
-                            csv = csv + "\"" + instanceHolder + "\",Action,\"" + GetRoutingTypeDescription(itemType, routingTypes).Replace("\"", "\"\"") + "\"," + actionDate.ToString(c) + "," + item.Attribute("Log_Guid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
+                            csv = csv + "\"" + instanceHolder + "\",Action,\"" + GetRoutingTypeDescription(itemType, routingTypes).Replace("\"", "\"\"") + "\"," + actionDate.ToString(culture) + "," + item.Attribute("Log_Guid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
                         }
                     }
 
-                    holders += RoutingTypeCounts(routingCountLogMonth, routingTypes);
-                    holders += "<br><br>";
-                    holders += "DOCUMENTS GENERATED<br><br>";
+                    summary += RoutingTypeCounts(routingCountLogMonth, routingTypes);
+                    summary += "<br><br>";
+                    summary += "DOCUMENTS GENERATED<br><br>";
 
                     Dictionary<string, int> valueCountLogMonth = new Dictionary<string, int>();
 
                     foreach (XElement item in docNode.Elements("Document"))
                     {
                         var docDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (docDate < prevMonth)
+                        if (docDate < monthStart)
                         {
                             string itemType = item.Attribute("Extension").Value;
 
@@ -593,20 +593,20 @@ namespace ValviFen
 
                             // The document extension and the email type are written unquoted. A
                             // comma inside either value would shift the CSV columns.
-                            csv = csv + "\"" + instanceHolder + "\",Document," + itemType + "," + docDate.ToString(c) + "," + item.Attribute("DocumentId").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
+                            csv = csv + "\"" + instanceHolder + "\",Document," + itemType + "," + docDate.ToString(culture) + "," + item.Attribute("DocumentId").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
                         }
                     }
 
-                    holders += ValueCounts(valueCountLogMonth);
-                    holders += "<br><br>";
-                    holders += "ESCALATIONS<br><br>";
+                    summary += ValueCounts(valueCountLogMonth);
+                    summary += "<br><br>";
+                    summary += "ESCALATIONS<br><br>";
 
                     Dictionary<Guid, int> escalationCountLogMonth = new Dictionary<Guid, int>();
 
                     foreach (XElement item in escNode.Elements("Escalation"))
                     {
                         var escDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (escDate < prevMonth)
+                        if (escDate < monthStart)
                         {
                             Guid itemType = new Guid(item.Attribute("EscalationTypeId").Value);
 
@@ -630,13 +630,13 @@ namespace ValviFen
 
                             // Escalation type ids are described through the routing-type lookup
                             // and share its cache.
-                            csv = csv + "\"" + instanceHolder + "\",Escalation,\"" + GetRoutingTypeDescription(itemType, routingTypes).Replace("\"", "\"\"") + "\"," + escDate.ToString(c) + "," + item.Attribute("CurrentStateGuid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
+                            csv = csv + "\"" + instanceHolder + "\",Escalation,\"" + GetRoutingTypeDescription(itemType, routingTypes).Replace("\"", "\"\"") + "\"," + escDate.ToString(culture) + "," + item.Attribute("CurrentStateGuid").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
                         }
                     }
 
-                    holders += RoutingTypeCounts(escalationCountLogMonth, routingTypes);
-                    holders += "<br><br>";
-                    holders += "EMAILS<br><br>";
+                    summary += RoutingTypeCounts(escalationCountLogMonth, routingTypes);
+                    summary += "<br><br>";
+                    summary += "EMAILS<br><br>";
 
                     Dictionary<string, int> emailCountLogMonth = new Dictionary<string, int>();
 
@@ -644,7 +644,7 @@ namespace ValviFen
                     foreach (XElement item in emailNode.Elements("Email"))
                     {
                         var emailDate = Convert.ToDateTime(item.Attribute("DateTimeUTC").Value);
-                        if (emailDate < prevMonth)
+                        if (emailDate < monthStart)
                         {
                             string itemType = item.Attribute("EmailType").Value;
                             // Email totals add up the number of addressees, not the number of
@@ -669,12 +669,12 @@ namespace ValviFen
                                 emailCount.Add(itemType, itemNum);
                             }
 
-                            csv = csv + "\"" + instanceHolder + "\",Email," + itemType + "," + emailDate.ToString(c) + "," + item.Attribute("Id").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
+                            csv = csv + "\"" + instanceHolder + "\",Email," + itemType + "," + emailDate.ToString(culture) + "," + item.Attribute("Id").Value + "," + item.Attribute("ProjectGuid").Value + Constants.vbCrLf;
                         }
                     }
 
-                    holders += ValueCounts(emailCountLogMonth);
-                    holders += "<br><br>";
+                    summary += ValueCounts(emailCountLogMonth);
+                    summary += "<br><br>";
                 }
 
                 // The tenant log is re-encrypted and saved on every run, whether or not an email
@@ -691,7 +691,7 @@ namespace ValviFen
                 string instanceName = GlobalOptionsController.GetInstanceName(false);
                 if (string.IsNullOrEmpty(instanceName))
                 {
-                    instanceName = upperInstance;
+                    instanceName = firstTenantName;
                 }
 
                 var instanceAddress = GlobalOptionsController.GetInstanceFromAddress(false);
@@ -714,16 +714,16 @@ namespace ValviFen
 
                 // The totals cover every tenant in this email. The sections above them are per
                 // tenant.
-                holders += "TOTALS<br><br>";
-                holders = holders + SubmissionCounts(submissionCount) + "<br>";
-                holders += "ACTIONS<br>";
-                holders = holders + RoutingTypeCounts(routingCount, routingTypes) + "<br>";
-                holders += "DOCUMENTS GENERATED<br>";
-                holders = holders + ValueCounts(valueCount) + "<br>";
-                holders += "ESCALATIONS<br>";
-                holders = holders + RoutingTypeCounts(escalationCount, routingTypes) + "<br>";
-                holders += "EMAILS<br>";
-                holders += ValueCounts(emailCount);
+                summary += "TOTALS<br><br>";
+                summary = summary + SubmissionCounts(submissionCount) + "<br>";
+                summary += "ACTIONS<br>";
+                summary = summary + RoutingTypeCounts(routingCount, routingTypes) + "<br>";
+                summary += "DOCUMENTS GENERATED<br>";
+                summary = summary + ValueCounts(valueCount) + "<br>";
+                summary += "ESCALATIONS<br>";
+                summary = summary + RoutingTypeCounts(escalationCount, routingTypes) + "<br>";
+                summary += "EMAILS<br>";
+                summary += ValueCounts(emailCount);
 
                 List<Attachment> attachments = new List<Attachment>();
                 var tLogcsv = new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(csv)), "transactionLog.csv");
@@ -736,11 +736,11 @@ namespace ValviFen
 
                 try
                 {
-                    EmailHelper.SendEmail("Transaction Log", Guid.Empty, subject, new string[] { "transactions@licensing.example" }, cc, null, instanceAddress, instanceName, holders, null, null, attachments, Guid.Empty, Guid.Empty);
+                    EmailHelper.SendEmail("Transaction Log", Guid.Empty, subject, new string[] { "transactions@licensing.example" }, cc, null, instanceAddress, instanceName, summary, null, null, attachments, Guid.Empty, Guid.Empty);
                     // The last-sent date is recorded only after SendEmail returns. If the send
                     // throws, the month stays unsent, the next run tries again, and no cleanup
                     // happens.
-                    GlobalOptionsController.UpdateLastLogEmailDate(prevMonth);
+                    GlobalOptionsController.UpdateLastLogEmailDate(monthStart);
                     sentLog = true;
                 }
                 catch (Exception ex)
@@ -759,7 +759,7 @@ namespace ValviFen
                     // The returned cutoff is the first of the current month.
                     // CleanupTransactionLogs then removes exactly the entries this email counted,
                     // those dated before it.
-                    return prevMonth;
+                    return monthStart;
                 }
             }
 
@@ -886,16 +886,16 @@ namespace ValviFen
         /// </summary>
         private static XElement GetTransactionNode(XElement transactionNode, string nodeName)
         {
-            XElement submissionNode = transactionNode.Element(nodeName);
-            if (submissionNode == null)
+            XElement sectionNode = transactionNode.Element(nodeName);
+            if (sectionNode == null)
             {
                 // Doesn't exist yet, create
-                submissionNode = new XElement(nodeName);
-                submissionNode.Add(new XAttribute("LastUpdateUTC", new DateTime(2015, 12, 01, 0, 0, 0, DateTimeKind.Utc)));
-                transactionNode.Add(submissionNode);
+                sectionNode = new XElement(nodeName);
+                sectionNode.Add(new XAttribute("LastUpdateUTC", new DateTime(2015, 12, 01, 0, 0, 0, DateTimeKind.Utc)));
+                transactionNode.Add(sectionNode);
             }
 
-            return submissionNode;
+            return sectionNode;
         }
 
         private static string RoutingTypeCounts(Dictionary<Guid, int> routingTypeCount, Dictionary<Guid, string> types)
