@@ -17,7 +17,12 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 cluster=$(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}')
-pg_ctlcluster $cluster status >/dev/null || pg_ctlcluster $cluster start
+# A killed server can leave its pid file, and for a moment its process, behind: trust only a server
+# that answers, and start it again until it does.
+for _ in $(seq 50); do
+    pg_isready -q && break
+    pg_ctlcluster $cluster start || sleep 0.2
+done
 su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 SELECT 'CREATE ROLE valvifen LOGIN PASSWORD ''valvifen''' WHERE NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = 'valvifen') \gexec
 SELECT 'CREATE DATABASE valvifen OWNER valvifen' WHERE NOT EXISTS (SELECT 1 FROM pg_database WHERE datname = 'valvifen') \gexec
